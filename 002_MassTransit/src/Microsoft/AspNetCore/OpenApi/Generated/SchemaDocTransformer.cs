@@ -1,0 +1,56 @@
+using System.CodeDom.Compiler;
+using Microsoft.OpenApi;
+
+namespace Microsoft.AspNetCore.OpenApi.Generated
+{
+    [GeneratedCodeAttribute("Microsoft.AspNetCore.OpenApi.SourceGenerators, Version=10.0.0.0, Culture=neutral, PublicKeyToken=adb9793829ddae60", "10.0.0.0")]
+    internal class SchemaDocTransformer : IOpenApiSchemaTransformer
+    {
+        public Task TransformAsync(OpenApiSchema schema, OpenApiSchemaTransformerContext context, CancellationToken cancellationToken)
+        {
+            if (DocCommentStore.Cache.TryGetValue(DocumentationIds.NormalizeDocId(DocumentationIds.CreateDocumentationId(context.JsonTypeInfo.Type)), out var typeComment))
+            {
+                schema.Description = typeComment.Summary;
+                if (typeComment.Examples?.FirstOrDefault() is { } example)
+                {
+                    schema.Example = JsonExampleParser.Parse(example);
+                }
+            }
+
+            if (context.JsonPropertyInfo?.AttributeProvider is System.Reflection.PropertyInfo propertyInfo && DocCommentStore.Cache.TryGetValue(DocumentationIds.NormalizeDocId(DocumentationIds.CreateDocumentationId(propertyInfo)), out var propertyComment))
+            {
+                var description = propertyComment.Summary;
+                if (!string.IsNullOrEmpty(description) && !string.IsNullOrEmpty(propertyComment.Value))
+                {
+                    description = $"{description}\n{propertyComment.Value}";
+                }
+                else if (string.IsNullOrEmpty(description))
+                {
+                    description = propertyComment.Value;
+                }
+                if (schema.Metadata is null || !schema.Metadata.TryGetValue("x-schema-id", out var value) || string.IsNullOrEmpty(value as string))
+                {
+                    schema.Description = description;
+                    if (propertyComment.Examples?.FirstOrDefault() is { } example)
+                    {
+                        schema.Example = JsonExampleParser.Parse(example);
+                    }
+                }
+                else
+                {
+                    // schema is a referenced type so property descriptions and examples can't be set directly.
+                    if (!string.IsNullOrEmpty(description))
+                    {
+                        schema.Metadata["x-ref-description"] = description;
+                    }
+                    if (propertyComment.Examples?.FirstOrDefault() is { } example)
+                    {
+                        schema.Metadata["x-ref-example"] = JsonExampleParser.Parse(example);
+                    }
+                }
+            }
+
+            return Task.CompletedTask;
+        }
+    }
+}
