@@ -32,7 +32,7 @@ public static class DashboardEndpointRouteBuilderExtensions
                 var bus = buses[idx];
                 // Metrics off means no snapshot, so rates add zero and every endpoint row reports
                 // zero consumed and faulted.
-                var snapshot = metrics.Enabled ? metrics.GetSnapshot(bus.BusName, maxEdges: 25) : null;
+                var snapshot = metrics.Enabled ? metrics.GetSnapshot(bus.BusName, endpointLimit: 25) : null;
                 // ToDictionary throws on a duplicate endpoint name within one bus snapshot.
                 var endpointMetrics = snapshot?
                     .Endpoints

@@ -1,0 +1,8 @@
+namespace MassTransit;
+
+
+public enum BusOutboxMode
+{
+    Disabled = 0,
+    Scoped = 1
+}

@@ -1,0 +1,11 @@
+namespace MassTransit;
+
+
+public class ConfigurationException :
+    Exception
+{
+    public ConfigurationException(string message)
+        : base(message)
+    {
+    }
+}

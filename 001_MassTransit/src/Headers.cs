@@ -1,0 +1,9 @@
+namespace MassTransit;
+
+using System.Collections.Generic;
+
+
+public interface Headers
+{
+    IEnumerable<KeyValuePair<string, object>> GetAll();
+}

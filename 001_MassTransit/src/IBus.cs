@@ -1,0 +1,10 @@
+namespace MassTransit;
+
+
+/// <summary>
+/// A running bus.
+/// </summary>
+public interface IBus :
+    IPublishEndpoint
+{
+}

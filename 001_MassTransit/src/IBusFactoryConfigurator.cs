@@ -1,0 +1,9 @@
+namespace MassTransit;
+
+
+public interface IBusFactoryConfigurator
+{
+    ConnectHandle ConnectBusObserver(IBusObserver observer);
+
+    ConnectHandle ConnectEndpointConfigurationObserver(IEndpointConfigurationObserver observer);
+}

@@ -1,0 +1,8 @@
+namespace MassTransit;
+
+
+public interface ICompensateActivityConfigurator<TActivity, TLog>
+    where TActivity : class, ICompensateActivity<TLog>
+    where TLog : class
+{
+}

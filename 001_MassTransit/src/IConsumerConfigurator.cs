@@ -1,0 +1,7 @@
+namespace MassTransit;
+
+
+public interface IConsumerConfigurator<TConsumer>
+    where TConsumer : class
+{
+}

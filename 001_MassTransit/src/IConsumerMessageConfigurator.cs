@@ -1,0 +1,8 @@
+namespace MassTransit;
+
+
+public interface IConsumerMessageConfigurator<TConsumer, TMessage>
+    where TConsumer : class
+    where TMessage : class
+{
+}

@@ -1,0 +1,8 @@
+namespace MassTransit;
+
+
+public interface IEndpointConfigurationObserver
+{
+    void EndpointConfigured<T>(T configurator)
+        where T : IReceiveEndpointConfigurator;
+}

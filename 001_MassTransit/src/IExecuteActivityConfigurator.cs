@@ -1,0 +1,8 @@
+namespace MassTransit;
+
+
+public interface IExecuteActivityConfigurator<TActivity, TArguments>
+    where TActivity : class, IExecuteActivity<TArguments>
+    where TArguments : class
+{
+}

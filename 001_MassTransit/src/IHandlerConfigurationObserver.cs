@@ -1,0 +1,8 @@
+namespace MassTransit;
+
+
+public interface IHandlerConfigurationObserver
+{
+    void HandlerConfigured<TMessage>(IHandlerConfigurator<TMessage> configurator)
+        where TMessage : class;
+}

@@ -1,0 +1,7 @@
+namespace MassTransit;
+
+
+public interface IHandlerConfigurator<TMessage>
+    where TMessage : class
+{
+}

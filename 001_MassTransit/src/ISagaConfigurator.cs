@@ -1,0 +1,7 @@
+namespace MassTransit;
+
+
+public interface ISagaConfigurator<TSaga>
+    where TSaga : class, ISaga
+{
+}

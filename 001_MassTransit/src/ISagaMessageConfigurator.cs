@@ -1,0 +1,8 @@
+namespace MassTransit;
+
+
+public interface ISagaMessageConfigurator<TSaga, TMessage>
+    where TSaga : class, ISaga
+    where TMessage : class
+{
+}

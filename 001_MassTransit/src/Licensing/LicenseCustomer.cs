@@ -1,0 +1,7 @@
+namespace MassTransit.Licensing;
+
+
+public class LicenseCustomer
+{
+    public string? Name { get; set; }
+}

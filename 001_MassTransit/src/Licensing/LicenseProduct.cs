@@ -1,0 +1,7 @@
+namespace MassTransit.Licensing;
+
+
+public class LicenseProduct
+{
+    public string Description { get; set; }
+}

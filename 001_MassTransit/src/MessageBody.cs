@@ -1,0 +1,10 @@
+namespace MassTransit;
+
+
+/// <summary>
+/// The serialized body of a message.
+/// </summary>
+public interface MessageBody
+{
+    byte[] GetBytes();
+}

@@ -1,0 +1,9 @@
+namespace MassTransit;
+
+
+/// <summary>
+/// Handed to a pipe that describes itself.
+/// </summary>
+public interface ProbeContext
+{
+}

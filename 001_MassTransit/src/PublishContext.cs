@@ -1,0 +1,8 @@
+namespace MassTransit;
+
+
+public interface PublishContext<out T> :
+    SendContext<T>
+    where T : class
+{
+}

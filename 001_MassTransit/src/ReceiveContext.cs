@@ -1,0 +1,7 @@
+namespace MassTransit;
+
+
+public interface ReceiveContext
+{
+    Uri InputAddress { get; }
+}

@@ -1,0 +1,8 @@
+namespace MassTransit;
+
+
+public interface ReceiveEndpointCompleted
+{
+    long DeliveryCount { get; }
+    long ConcurrentDeliveryCount { get; }
+}

@@ -1,0 +1,6 @@
+namespace MassTransit;
+
+
+public interface ReceiveEndpointFaulted
+{
+}

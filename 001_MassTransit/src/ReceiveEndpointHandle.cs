@@ -1,0 +1,7 @@
+namespace MassTransit;
+
+
+public interface ReceiveEndpointHandle
+{
+    Task<ReceiveEndpointReady> Ready { get; }
+}

@@ -1,0 +1,8 @@
+namespace MassTransit;
+
+
+public interface ReceiveEndpointReady
+{
+    IReceiveEndpoint ReceiveEndpoint { get; }
+    bool IsStarted { get; }
+}

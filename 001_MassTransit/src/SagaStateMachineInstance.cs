@@ -1,0 +1,7 @@
+namespace MassTransit;
+
+
+public interface SagaStateMachineInstance :
+    ISaga
+{
+}

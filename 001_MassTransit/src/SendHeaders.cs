@@ -1,0 +1,8 @@
+namespace MassTransit;
+
+
+public interface SendHeaders :
+    Headers
+{
+    void Set(string key, object value, bool overwrite = true);
+}

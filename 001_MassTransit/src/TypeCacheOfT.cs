@@ -1,0 +1,7 @@
+namespace MassTransit;
+
+
+public static class TypeCache<T>
+{
+    public static string ShortName { get; } = TypeCache.GetShortName(typeof(T));
+}

@@ -1,0 +1,11 @@
+namespace MassTransit.AspNetCore.Contracts
+{
+    public class StateMachineGraphEdgeResponse
+    {
+        public string Id { get; set; } = string.Empty;
+
+        public string Source { get; set; } = string.Empty;
+
+        public string Target { get; set; } = string.Empty;
+    }
+}

@@ -1,0 +1,7 @@
+namespace MassTransit.AzureServiceBusTransport.Configuration;
+
+
+public class ServiceBusBusTopology
+{
+    public ServiceBusSendTopology SendTopology { get; } = new();
+}

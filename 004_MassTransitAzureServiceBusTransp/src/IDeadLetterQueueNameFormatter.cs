@@ -1,0 +1,7 @@
+namespace MassTransit.AzureServiceBusTransport;
+
+
+public interface IDeadLetterQueueNameFormatter
+{
+    string FormatDeadLetterQueueName(string queueName);
+}

@@ -1,0 +1,7 @@
+namespace MassTransit.AzureServiceBusTransport;
+
+
+public interface IErrorQueueNameFormatter
+{
+    string FormatErrorQueueName(string queueName);
+}

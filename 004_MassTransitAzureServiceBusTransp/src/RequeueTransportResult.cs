@@ -1,0 +1,7 @@
+namespace MassTransit.AzureServiceBusTransport;
+
+
+public class RequeueTransportResult
+{
+    public int MovedCount { get; set; }
+}
