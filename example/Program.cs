@@ -1,12 +1,39 @@
+using Example.Orders;
 using MassTransit;
+using MassTransit.Monitoring;
+using Stubs.Bus;
 
 var builder = WebApplication.CreateBuilder(args);
 
-builder.Services.AddMassTransitDashboard();
+builder.Services.AddMassTransitDashboard(options =>
+{
+    options.Metrics.Enabled = true;
+    options.Flow.Enabled = true;
+});
+builder.Services.AddMassTransitBusOutbox();
+builder.Services.AddHealthChecks().AddCheck<BusHealthCheck>("bus", tags: ["ready", "live"]);
+
+builder.Services.AddStubBus(bus =>
+{
+    bus.ReceiveEndpoint("submit-order", e => e.Consumer<SubmitOrderConsumer>());
+    bus.ReceiveEndpoint("order-audit", e => e.Handler<AuditOrder>(_ => Task.CompletedTask));
+    bus.ReceiveEndpoint("allocate-inventory_execute",
+        e => e.ExecuteActivity<AllocateInventoryActivity, AllocateInventoryArguments>(new Uri(bus.HostAddress, "allocate-inventory_compensate")));
+    bus.ReceiveEndpoint("allocate-inventory_compensate", e => e.CompensateActivity<AllocateInventoryActivity, AllocateInventoryLog>());
+});
 
 var app = builder.Build();
 
+app.UseBusOutbox();
 app.UseMassTransitDashboard();
+
+app.MapPost("/orders", async (int quantity, IPublishEndpoint publishEndpoint) =>
+{
+    var orderId = Guid.NewGuid();
+    await publishEndpoint.Publish(new SubmitOrder(orderId, quantity));
+
+    return Results.Accepted(value: new { orderId });
+});
 
 app.Run();
 

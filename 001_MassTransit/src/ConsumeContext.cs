@@ -1,7 +1,12 @@
 namespace MassTransit;
 
 
-public interface ConsumeContext<out T>
+/// <summary>
+/// A message being consumed; what the consumer publishes, sends or responds goes out in the same
+/// conversation.
+/// </summary>
+public interface ConsumeContext<out T> :
+    IPublishEndpoint
     where T : class
 {
     T Message { get; }
@@ -11,4 +16,10 @@ public interface ConsumeContext<out T>
     Uri? SourceAddress { get; }
     Uri? DestinationAddress { get; }
     Guid? ConversationId { get; }
+
+    Task Send<TMessage>(Uri destinationAddress, TMessage message, CancellationToken cancellationToken = default)
+        where TMessage : class;
+
+    Task RespondAsync<TResponse>(TResponse message)
+        where TResponse : class;
 }

@@ -103,7 +103,7 @@ public static class BusEndpointRouteBuilderExtensions
         {
             var bus = explorer.Buses.FirstOrDefault(x => x.BusName == busName);
             if (bus is not null)
-                return Results.Ok(bus.Endpoints);
+                return Results.Ok(bus.Endpoints.Select(x => new EndpointModel(x)).ToList());
 
             return Results.NotFound(busName);
         }
@@ -118,7 +118,7 @@ public static class BusEndpointRouteBuilderExtensions
             // percent-encoded in one route segment, such as "a%2Fb" for "a/b".
             var endpoint = bus.Endpoints.FirstOrDefault(x => x.Name == Uri.UnescapeDataString(endpointName));
             if (endpoint is not null)
-                return Results.Ok(endpoint);
+                return Results.Ok(new EndpointModel(endpoint));
 
             return Results.NotFound(endpointName);
         }

@@ -523,13 +523,12 @@ public class FlowService(IOptions<MassTransitDashboardOptions> options) : IFlowS
         if (!string.IsNullOrWhiteSpace(preferredType))
             return (label, preferredType);
 
-        if (scheme.Contains("exchange") || label.Contains("exchange", StringComparison.OrdinalIgnoreCase)
-            || label.Contains("topic", StringComparison.OrdinalIgnoreCase))
+        if (scheme.Contains("exchange") || label.Contains("exchange", StringComparison.OrdinalIgnoreCase))
         {
             return (label, "exchange");
         }
 
-        if (scheme.Contains("topic"))
+        if (scheme.Contains("topic") || label.Contains("topic", StringComparison.OrdinalIgnoreCase))
             return (label, "topic");
 
         if (scheme.Contains("queue") || label.Contains("queue", StringComparison.OrdinalIgnoreCase))

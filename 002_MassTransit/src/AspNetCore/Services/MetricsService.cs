@@ -380,7 +380,7 @@ public class MetricsService : IMetricsService
         // window has passed; a stamp that differs from the bucket start means the slot still holds
         // an older period and is cleared before use. Example: 60 s buckets of 5 s on a 32-slot
         // ring map 1000 and 1160 to the same slot.
-        var index = (int)(bucketTimestampUnix % state.Buckets.Length);
+        var index = (int)(bucketTimestampUnix / Math.Max(1, _options.Value.Metrics.BucketSeconds) % state.Buckets.Length);
         // Unix seconds before 1970 give a negative remainder, which is moved back into range here.
         if (index < 0)
             index += state.Buckets.Length;

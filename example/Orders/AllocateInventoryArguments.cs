@@ -1,0 +1,4 @@
+namespace Example.Orders;
+
+
+public record AllocateInventoryArguments(Guid OrderId, int Quantity);

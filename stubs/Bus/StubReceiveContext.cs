@@ -1,0 +1,16 @@
+// Stand-in for the library's missing bus runtime: an in-process bus for the dashboard, the example and the tests.
+namespace Stubs.Bus;
+
+using MassTransit;
+
+
+public class StubReceiveContext :
+    ReceiveContext
+{
+    public StubReceiveContext(Uri inputAddress)
+    {
+        InputAddress = inputAddress;
+    }
+
+    public Uri InputAddress { get; }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the library's missing bus runtime: an in-process bus for the dashboard, the example and the tests.
+namespace Stubs.Bus;
+
+using MassTransit;
+
+
+public record StubResponse<T>(T Message) :
+    Response<T>
+    where T : class;
