@@ -118,9 +118,6 @@ public abstract class SqlTransportMetadataExplorer :
     {
         var pipe = new QueryPipe<T>(callback);
 
-        // Retry re-sends the same pipe, so a failed attempt has already faulted Completed with
-        // TrySetException; a later successful attempt cannot overwrite it because TrySetResult on
-        // a completed source does nothing.
         await _hostConfiguration.Retry(() => _hostConfiguration.ConnectionContextSupervisor.Send(pipe, cancellationToken), cancellationToken,
             _hostConfiguration.ConnectionContextSupervisor.Stopping).ConfigureAwait(false);
 
@@ -157,12 +154,9 @@ public abstract class SqlTransportMetadataExplorer :
 
                 _completed.TrySetResult(result);
             }
-            catch (Exception exception)
+            catch (Exception)
             {
-                // Fault the result task so callers awaiting Completed see the error, then rethrow
-                // so the supervisor and the retry policy treat the attempt as failed.
-                _completed.TrySetException(exception);
-
+                // Rethrow so the supervisor and the retry policy treat the attempt as failed.
                 throw;
             }
         }
