@@ -201,5 +201,14 @@ public class ConventionalConsumerTests
         public Uri? SourceAddress => null;
         public Uri? DestinationAddress => null;
         public Guid? ConversationId => null;
+
+        public Task Publish<TMessage>(TMessage message, CancellationToken cancellationToken = default)
+            where TMessage : class => throw new NotSupportedException();
+
+        public Task Send<TMessage>(Uri destinationAddress, TMessage message, CancellationToken cancellationToken = default)
+            where TMessage : class => throw new NotSupportedException();
+
+        public Task RespondAsync<TResponse>(TResponse message)
+            where TResponse : class => throw new NotSupportedException();
     }
 }

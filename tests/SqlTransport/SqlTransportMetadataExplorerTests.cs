@@ -37,6 +37,7 @@ public class SqlTransportMetadataExplorerTests
     [InlineData("DeadLetter", 3)]
     [InlineData("archive", 4)]
     [InlineData(" ", null)]
+    [InlineData("topic", null)]
     public void Queue_type_names_map_to_their_codes(string queueType, int? code)
     {
         Assert.Equal(code, Explorer.QueueTypeCode(queueType));

@@ -106,7 +106,7 @@ public abstract class SqlTransportMetadataExplorer :
             "error" => 2,
             "dead-letter" or "deadletter" => 3,
             "archive" => 4,
-            _ => default
+            _ => null
         };
     }
 
