@@ -322,14 +322,12 @@ public class ServiceBusTransportMetadataExplorer :
                     var subscription = await _subscriptionCache.Get(topicName, subscriptionName, cancellationToken).ConfigureAwait(false);
                     maxDeliveryCount = subscription.GetNumberProperty("max_delivery_count") ?? 0;
 
-                    // This compares the raw queueType, not the normalized value, so a spelling
-                    // like "deadletter" or a different case falls through to the active count.
-                    if (queueType is "error" or "dead-letter")
+                    if (normalizedType is "error" or "dead-letter")
                         totalCount = subscription.DeadLetterMessageCount ?? 0;
                     else
                         totalCount = subscription.ActiveMessageCount ?? 0;
                 }
-                else if (queueType == "dead-letter")
+                else if (normalizedType == "dead-letter")
                 {
                     // When no separate dead-letter queue is found the totals stay zero, even
                     // though CreatePeekReceiver falls back to the queue's built-in dead-letter
@@ -341,7 +339,7 @@ public class ServiceBusTransportMetadataExplorer :
                         totalCount = queue.Ready;
                     }
                 }
-                else if (queueType == "error")
+                else if (normalizedType == "error")
                 {
                     var queue = await _queueCache.GetErrorQueue(queueName, cancellationToken).ConfigureAwait(false);
                     if (queue != null)

@@ -319,19 +319,19 @@ public class ServiceBusSubscriptionMetadataCache
         if (rules.Count == 0)
             return "NONE";
 
-        // TrueRuleFilter derives from SqlRuleFilter in the Azure SDK, so this check must stay
-        // before the SQL check or match-all rules would be reported as SQL.
+        // TrueRuleFilter and FalseRuleFilter derive from SqlRuleFilter in the Azure SDK, so these checks
+        // must stay before the SQL check or match-all and match-none rules would be reported as SQL.
         if (rules.All(x => x.Filter is TrueRuleFilter))
             return "ALL";
+
+        if (rules.All(x => x.Filter is FalseRuleFilter))
+            return "NONE";
 
         if (rules.All(x => x.Filter is SqlRuleFilter))
             return "SQL";
 
         if (rules.All(x => x.Filter is CorrelationRuleFilter))
             return "CORRELATION";
-
-        if (rules.All(x => x.Filter is FalseRuleFilter))
-            return "NONE";
 
         // Any mix of filter kinds across the rules is reported as MIXED.
         return "MIXED";
