@@ -1,7 +1,10 @@
+using Example;
 using Example.Orders;
 using MassTransit;
+using MassTransit.AzureServiceBusTransport.Configuration;
 using MassTransit.Monitoring;
 using Stubs.Bus;
+using Stubs.ServiceBus;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -13,8 +16,14 @@ builder.Services.AddMassTransitDashboard(options =>
 builder.Services.AddMassTransitBusOutbox();
 builder.Services.AddHealthChecks().AddCheck<BusHealthCheck>("bus", tags: ["ready", "live"]);
 
+var serviceBus = new InMemoryServiceBusNamespace(new Uri("sb://example.servicebus.windows.net/"));
+ServiceBusSeed.Seed(serviceBus);
+
 builder.Services.AddStubBus(bus =>
 {
+    bus.UsingServiceBus(new ServiceBusHostConfiguration(new InMemoryServiceBusAdministrationClient(serviceBus),
+        new InMemoryServiceBusClient(serviceBus), new ServiceBusHostSettings(serviceBus.ServiceUri)));
+
     bus.ReceiveEndpoint("submit-order", e => e.Consumer<SubmitOrderConsumer>());
     bus.ReceiveEndpoint("order-audit", e => e.Handler<AuditOrder>(_ => Task.CompletedTask));
     bus.ReceiveEndpoint("allocate-inventory_execute",

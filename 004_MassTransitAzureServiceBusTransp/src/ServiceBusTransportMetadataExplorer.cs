@@ -76,7 +76,14 @@ public class ServiceBusTransportMetadataExplorer :
         if (string.IsNullOrWhiteSpace(queueName))
             throw new ArgumentException("Value cannot be null or whitespace.", nameof(queueName));
 
-        return await _queueCache.Get(queueName, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            return await _queueCache.Get(queueName, cancellationToken).ConfigureAwait(false);
+        }
+        catch (ArgumentException)
+        {
+            return null;
+        }
     }
 
     public async Task<SourceMetadataResult?> GetSources(int page = 1, int pageSize = 20, CancellationToken cancellationToken = default)
@@ -98,7 +105,14 @@ public class ServiceBusTransportMetadataExplorer :
         if (string.IsNullOrWhiteSpace(sourceName))
             throw new ArgumentNullException(nameof(sourceName));
 
-        return await _topicCache.Get(sourceName, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            return await _topicCache.Get(sourceName, cancellationToken).ConfigureAwait(false);
+        }
+        catch (ArgumentException)
+        {
+            return null;
+        }
     }
 
     public async Task<SubscriptionMetadataResult?> GetSubscriptions(int page = 1, int pageSize = 20, CancellationToken cancellationToken = default)

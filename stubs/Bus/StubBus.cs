@@ -2,7 +2,9 @@
 namespace Stubs.Bus;
 
 using MassTransit;
+using MassTransit.Configuration;
 using MassTransit.Metadata;
+using MassTransit.Transports;
 
 
 /// <summary>
@@ -11,7 +13,8 @@ using MassTransit.Metadata;
 /// endpoint at its destination address.
 /// </summary>
 public class StubBus :
-    MassTransitBus
+    MassTransitBus,
+    IBusInstance
 {
     readonly StubBusConfigurator _configurator;
     readonly List<StubReceiveEndpoint> _endpoints = new();
@@ -22,6 +25,7 @@ public class StubBus :
     }
 
     public Uri HostAddress => _configurator.HostAddress;
+    public IHostConfiguration HostConfiguration => _configurator.HostConfiguration!;
     public IReadOnlyList<StubReceiveEndpoint> Endpoints => _endpoints;
 
     public void Create(BusMetadataExplorer explorer, IServiceProvider provider)

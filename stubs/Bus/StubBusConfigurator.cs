@@ -2,6 +2,8 @@
 namespace Stubs.Bus;
 
 using MassTransit;
+using MassTransit.AzureServiceBusTransport.Configuration;
+using MassTransit.Configuration;
 
 
 public class StubBusConfigurator :
@@ -15,6 +17,11 @@ public class StubBusConfigurator :
     /// The address of the host; receive endpoints are addressed below it.
     /// </summary>
     public Uri HostAddress { get; set; } = new("loopback://localhost/");
+
+    /// <summary>
+    /// The transport host the bus is connected to, whose metadata the dashboard explores.
+    /// </summary>
+    public IHostConfiguration? HostConfiguration { get; private set; }
 
     public IReadOnlyList<IBusObserver> BusObservers => _busObservers;
     public IReadOnlyList<IEndpointConfigurationObserver> EndpointConfigurationObservers => _endpointConfigurationObservers;
@@ -32,6 +39,16 @@ public class StubBusConfigurator :
         _endpointConfigurationObservers.Add(observer);
 
         return new StubConnectHandle(() => _endpointConfigurationObservers.Remove(observer));
+    }
+
+    /// <summary>
+    /// Connects the bus to an Azure Service Bus namespace; call it before the receive endpoints, which
+    /// are addressed below the namespace.
+    /// </summary>
+    public void UsingServiceBus(IServiceBusHostConfiguration hostConfiguration)
+    {
+        HostConfiguration = hostConfiguration;
+        HostAddress = hostConfiguration.Settings.ServiceUri;
     }
 
     public void ReceiveEndpoint(string queueName, Action<StubReceiveEndpointConfigurator> configure)

@@ -2,6 +2,9 @@
 namespace Stubs.Bus;
 
 using MassTransit;
+using MassTransit.AzureServiceBusTransport;
+using MassTransit.AzureServiceBusTransport.Configuration;
+using MassTransit.DependencyInjection;
 using MassTransit.Metadata;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -10,7 +13,8 @@ public static class StubBusServiceCollectionExtensions
 {
     /// <summary>
     /// Adds the in-process bus, named "bus", with the receive endpoints the callback configures, the
-    /// metadata explorer that the dashboard reads, and the scoped bus outbox.
+    /// metadata explorer that the dashboard reads with the transport's explorer bound to the bus, and the
+    /// scoped bus outbox.
     /// </summary>
     public static IServiceCollection AddStubBus(this IServiceCollection services, Action<StubBusConfigurator> configure)
     {
@@ -23,6 +27,12 @@ public static class StubBusServiceCollectionExtensions
         services.AddSingleton<StubBus>();
         services.AddSingleton<IBus>(provider => provider.GetRequiredService<StubBus>());
         services.AddHostedService<StubBusHostedService>();
+
+        if (configurator.HostConfiguration is IServiceBusHostConfiguration)
+        {
+            services.AddSingleton(provider =>
+                new Bind<IBus, ITransportMetadataExplorer>(new ServiceBusTransportMetadataExplorer(provider.GetRequiredService<StubBus>())));
+        }
 
         services.AddScoped<StubBusOutbox>();
         services.AddScoped<IBusOutboxContext>(provider => provider.GetRequiredService<StubBusOutbox>());

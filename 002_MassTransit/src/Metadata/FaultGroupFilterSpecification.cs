@@ -2,16 +2,15 @@ namespace MassTransit.Metadata;
 
 
 /// <summary>
-/// Which fault groups to list, read from the query string.
+/// Which fault groups to list, read from the query string; every value is optional, and paging falls
+/// back to page 1 of 20 items.
 /// </summary>
-public class FaultGroupFilterSpecification
-{
-    public int Page { get; set; } = 1;
-    public int PageSize { get; set; } = 20;
-    public int MaxScanCount { get; set; }
-    public string? QueueName { get; set; }
-    public string? MessageId { get; set; }
-    public string? ConsumerType { get; set; }
-    public string? MessageType { get; set; }
-    public string? ExceptionType { get; set; }
-}
+public record FaultGroupFilterSpecification(
+    int Page = 1,
+    int PageSize = 20,
+    int MaxScanCount = 0,
+    string QueueName = null,
+    string MessageId = null,
+    string ConsumerType = null,
+    string MessageType = null,
+    string ExceptionType = null);
