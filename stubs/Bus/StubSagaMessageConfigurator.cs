@@ -1,0 +1,12 @@
+// Stand-in for the library's missing bus runtime: an in-process bus for the dashboard, the example and the tests.
+namespace Stubs.Bus;
+
+using MassTransit;
+
+
+public class StubSagaMessageConfigurator<TSaga, TMessage> :
+    ISagaMessageConfigurator<TSaga, TMessage>
+    where TSaga : class, ISaga
+    where TMessage : class
+{
+}
