@@ -20,6 +20,7 @@ builder.Services.AddStubBus(bus =>
     bus.ReceiveEndpoint("allocate-inventory_execute",
         e => e.ExecuteActivity<AllocateInventoryActivity, AllocateInventoryArguments>(new Uri(bus.HostAddress, "allocate-inventory_compensate")));
     bus.ReceiveEndpoint("allocate-inventory_compensate", e => e.CompensateActivity<AllocateInventoryActivity, AllocateInventoryLog>());
+    bus.ReceiveEndpoint("order-state", e => e.StateMachineSaga(new OrderStateMachine()));
 });
 
 var app = builder.Build();

@@ -1,0 +1,4 @@
+namespace Example.Orders;
+
+
+public record OrderAccepted(Guid OrderId);
