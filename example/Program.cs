@@ -1,5 +1,6 @@
 using Example.Orders;
 using MassTransit;
+using MassTransit.AspNetCore.Endpoints;
 using MassTransit.Monitoring;
 using Stubs.Bus;
 
@@ -33,9 +34,21 @@ app.MapPost("/orders", async (int quantity, IPublishEndpoint publishEndpoint) =>
     await publishEndpoint.Publish(new SubmitOrder(orderId, quantity));
 
     return Results.Accepted(value: new { orderId });
-});
+}).EnableBusOutbox();
+
+// Both publish an order and then fail: the outbox drops the publish, unless the route disables the outbox.
+var rejected = app.MapGroup("/orders/rejected").EnableBusOutbox();
+rejected.MapPost("", RejectOrder);
+rejected.MapPost("/unbuffered", RejectOrder).DisableBusOutbox();
 
 app.Run();
+
+static async Task RejectOrder(IPublishEndpoint publishEndpoint)
+{
+    await publishEndpoint.Publish(new SubmitOrder(Guid.NewGuid(), 1));
+
+    throw new InvalidOperationException("The order was rejected after it was published");
+}
 
 
 public partial class Program;

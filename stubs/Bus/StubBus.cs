@@ -98,6 +98,21 @@ public class StubBus :
     }
 
     /// <summary>
+    /// Sends a message that is already serialized: the send pipe fills in a fresh send context (addresses,
+    /// ids, headers, serializer), and the body its serializer gives goes, as bytes, to the endpoint at the
+    /// destination address that the pipe leaves.
+    /// </summary>
+    public async Task<StubSendContext<byte[]>> Send(Uri destinationAddress, IPipe<SendContext> pipe)
+    {
+        var context = new StubSendContext<byte[]>([], destinationAddress, HostAddress, null);
+        await pipe.Send(context).ConfigureAwait(false);
+
+        await Send(context.Serializer.GetMessageBody(context).GetBytes(), context.ToEnvelope()).ConfigureAwait(false);
+
+        return context;
+    }
+
+    /// <summary>
     /// Messages of a type are published to an address named for the type, below the host.
     /// </summary>
     public Uri GetPublishAddress<T>()

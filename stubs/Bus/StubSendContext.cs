@@ -3,13 +3,15 @@ namespace Stubs.Bus;
 
 using System.Net.Mime;
 using MassTransit;
+using MassTransit.Context;
 
 
 /// <summary>
 /// A message on its way out, as the send and publish observers and send pipes see it.
 /// </summary>
 public class StubSendContext<T> :
-    PublishContext<T>
+    PublishContext<T>,
+    TransportSendContext
     where T : class
 {
     public StubSendContext(T message, Uri? destinationAddress, Uri? sourceAddress, Guid? conversationId)
@@ -36,6 +38,16 @@ public class StubSendContext<T> :
     public string[] SupportedMessageTypes { get; set; } = [];
     public IMessageSerializer Serializer { get; set; } = null!;
     public SendHeaders Headers { get; } = new StubHeaders();
+    public Dictionary<string, object> Properties { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Keeps the properties beside the headers, as a transport carries them with the message.
+    /// </summary>
+    public void ReadPropertiesFrom(IReadOnlyDictionary<string, object> properties)
+    {
+        foreach (var property in properties)
+            Properties[property.Key] = property.Value;
+    }
 
     public StubEnvelope ToEnvelope(Func<object, Task>? respond = null)
     {
