@@ -2,6 +2,7 @@ using Example.Orders;
 using MassTransit;
 using MassTransit.Monitoring;
 using Stubs.Bus;
+using Stubs.JobService;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -20,6 +21,15 @@ builder.Services.AddStubBus(bus =>
     bus.ReceiveEndpoint("allocate-inventory_execute",
         e => e.ExecuteActivity<AllocateInventoryActivity, AllocateInventoryArguments>(new Uri(bus.HostAddress, "allocate-inventory_compensate")));
     bus.ReceiveEndpoint("allocate-inventory_compensate", e => e.CompensateActivity<AllocateInventoryActivity, AllocateInventoryLog>());
+    bus.ReceiveEndpoint("archive-orders", e => e.JobConsumer<ArchiveOrders>(_ => Task.Delay(TimeSpan.FromSeconds(1))));
+    bus.ReceiveEndpoint("job-service", e => e.JobService());
+});
+builder.Services.AddStubJobService(jobs =>
+{
+    jobs.Add<ArchiveOrders>(new StubJob { CurrentState = "Started", Started = DateTime.UtcNow.AddMinutes(-2), ProgressValue = 30, ProgressLimit = 120 });
+    jobs.Add<ArchiveOrders>(new StubJob { CurrentState = "WaitingForSlot" });
+    jobs.Add<ArchiveOrders>(new StubJob { CurrentState = "WaitingToRetry", LastRetryAttempt = 1, NextStartDate = DateTime.UtcNow.AddMinutes(5) });
+    jobs.Add<ArchiveOrders>(new StubJob { CurrentState = "Completed", Started = DateTime.UtcNow.AddHours(-1), Completed = DateTime.UtcNow.AddMinutes(-50) });
 });
 
 var app = builder.Build();
