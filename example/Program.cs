@@ -6,6 +6,7 @@ using MassTransit.AzureServiceBusTransport.Configuration;
 using MassTransit.Monitoring;
 using Stubs.Bus;
 using Stubs.ServiceBus;
+using Stubs.JobService;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -31,6 +32,15 @@ builder.Services.AddStubBus(bus =>
         e => e.ExecuteActivity<AllocateInventoryActivity, AllocateInventoryArguments>(new Uri(bus.HostAddress, "allocate-inventory_compensate")));
     bus.ReceiveEndpoint("allocate-inventory_compensate", e => e.CompensateActivity<AllocateInventoryActivity, AllocateInventoryLog>());
     bus.ReceiveEndpoint("order-state", e => e.StateMachineSaga(new OrderStateMachine()));
+    bus.ReceiveEndpoint("archive-orders", e => e.JobConsumer<ArchiveOrders>(_ => Task.Delay(TimeSpan.FromSeconds(1))));
+    bus.ReceiveEndpoint("job-service", e => e.JobService());
+});
+builder.Services.AddStubJobService(jobs =>
+{
+    jobs.Add<ArchiveOrders>(new StubJob { CurrentState = "Started", Started = DateTime.UtcNow.AddMinutes(-2), ProgressValue = 30, ProgressLimit = 120 });
+    jobs.Add<ArchiveOrders>(new StubJob { CurrentState = "WaitingForSlot" });
+    jobs.Add<ArchiveOrders>(new StubJob { CurrentState = "WaitingToRetry", LastRetryAttempt = 1, NextStartDate = DateTime.UtcNow.AddMinutes(5) });
+    jobs.Add<ArchiveOrders>(new StubJob { CurrentState = "Completed", Started = DateTime.UtcNow.AddHours(-1), Completed = DateTime.UtcNow.AddMinutes(-50) });
 });
 
 var app = builder.Build();
