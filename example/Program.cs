@@ -5,8 +5,8 @@ using MassTransit.AspNetCore.Endpoints;
 using MassTransit.AzureServiceBusTransport.Configuration;
 using MassTransit.Monitoring;
 using Stubs.Bus;
-using Stubs.ServiceBus;
 using Stubs.JobService;
+using Stubs.ServiceBus;
 
 var builder = WebApplication.CreateBuilder(args);
 
