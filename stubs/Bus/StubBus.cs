@@ -26,7 +26,6 @@ public class StubBus :
 
     public Uri HostAddress => _configurator.HostAddress;
     public IHostConfiguration HostConfiguration => _configurator.HostConfiguration!;
-    public IReadOnlyList<StubReceiveEndpoint> Endpoints => _endpoints;
 
     public void Create(BusMetadataExplorer explorer, IServiceProvider provider)
     {

@@ -26,11 +26,9 @@ public class StubReceiveEndpointConfigurator :
 
     public StubReceiveEndpointConfigurator(StubBusConfigurator busConfigurator, string queueName)
     {
-        QueueName = queueName;
         InputAddress = new Uri(busConfigurator.HostAddress, queueName);
     }
 
-    public string QueueName { get; }
     public IReadOnlyList<IReceiveEndpointObserver> EndpointObservers => _endpointObservers;
     public IReadOnlyList<IConsumerConfigurationObserver> ConsumerObservers => _consumerObservers;
     public IReadOnlyList<ISagaConfigurationObserver> SagaObservers => _sagaObservers;

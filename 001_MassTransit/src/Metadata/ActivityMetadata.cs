@@ -9,7 +9,6 @@ public class ActivityMetadata
 {
     public ActivityMetadata(Type activityType, string activityTypeName, MessageMetadata arguments, Uri? compensateAddress)
     {
-        ActivityType = activityType;
         ActivityTypeName = activityTypeName;
         Arguments = arguments;
         CompensationAddress = compensateAddress;
@@ -17,12 +16,10 @@ public class ActivityMetadata
 
     public ActivityMetadata(Type activityType, string activityTypeName, MessageMetadata log)
     {
-        ActivityType = activityType;
         ActivityTypeName = activityTypeName;
         Log = log;
     }
 
-    public Type ActivityType { get; }
     public string ActivityTypeName { get; }
     public MessageMetadata? Arguments { get; }
     public MessageMetadata? Log { get; }

@@ -9,13 +9,11 @@ public abstract class SagaStateMachineMetadata
     {
         StateMachineType = stateMachineType;
         StateMachineTypeName = stateMachineTypeName;
-        InstanceType = instanceType;
         InstanceTypeName = instanceTypeName;
     }
 
     public Type StateMachineType { get; }
     public string StateMachineTypeName { get; }
-    public Type InstanceType { get; }
     public string InstanceTypeName { get; }
     public Dictionary<Type, MessageMetadata> Messages { get; } = new();
 
