@@ -440,7 +440,7 @@ public class ServiceBusTransportMetadataExplorer :
             return await _hostConfiguration.CreateSubscriptionReceiver(topicName, subscriptionName, options, cancellationToken).ConfigureAwait(false);
         }
 
-        // A dedicated dead-letter queue is preferred when the cache knows of one. Otherwise the
+        // A dedicated dead-letter queue is preferred when the namespace has one. Otherwise the
         // queue's built-in dead-letter subqueue is read.
         if (queueType == "dead-letter")
         {

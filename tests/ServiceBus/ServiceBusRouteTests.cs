@@ -75,6 +75,7 @@ public class ServiceBusRouteTests :
     [Theory]
     [InlineData("messages?queueName=all", 0, 0)]
     [InlineData("queues/orders/messages?queueType=queue", 2, 2)]
+    [InlineData("queues/orders/messages?queueType=error", 1, 1)]
     [InlineData("queues/payments/messages?queueType=error", 2, 0)]
     [InlineData("queues/payments/messages?queueType=deadletter", 1, 0)]
     [InlineData("messages?queueName=order-events/Subscriptions/audit&queueType=%20Error%20", 1, 1)]
@@ -98,12 +99,14 @@ public class ServiceBusRouteTests :
     }
 
     [Fact]
-    public async Task Fault_groups_come_from_the_dead_letter_faults()
+    public async Task Fault_groups_come_from_the_error_queue_and_the_dead_letter_faults()
     {
-        var group = (await _host.Get($"{Api}/fault-inbox/groups")).GetProperty("items").EnumerateArray().Single();
+        var groups = (await _host.Get($"{Api}/fault-inbox/groups")).GetProperty("items").EnumerateArray()
+            .Select(group => (group.GetProperty("queueName").GetString(), group.GetProperty("consumerType").GetString(),
+                group.GetProperty("exceptionType").GetString(), Long(group, "messageCount"))).ToList();
 
-        Assert.Equal(("payments", "Example.ProcessPaymentConsumer", "System.TimeoutException", 2L), (group.GetProperty("queueName").GetString(),
-            group.GetProperty("consumerType").GetString(), group.GetProperty("exceptionType").GetString(), Long(group, "messageCount")));
+        Assert.Equal([("payments", "Example.ProcessPaymentConsumer", "System.TimeoutException", 2L),
+            ("orders", "Example.SubmitOrderConsumer", "System.InvalidOperationException", 1L)], groups);
     }
 
     [Fact]

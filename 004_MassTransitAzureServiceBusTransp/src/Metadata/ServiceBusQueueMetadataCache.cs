@@ -58,10 +58,7 @@ public class ServiceBusQueueMetadataCache
 
         var errorQueueName = _errorQueueNameFormatter.FormatErrorQueueName(queueName);
 
-        lock (_queues)
-            return _queues.TryGetValue(errorQueueName, out var metadata)
-                ? metadata
-                : null;
+        return await GetCompanionQueue(errorQueueName, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<QueueMetadata?> GetDeadLetterQueue(string queueName, CancellationToken cancellationToken)
@@ -71,10 +68,27 @@ public class ServiceBusQueueMetadataCache
 
         var deadLetterQueueName = _deadLetterQueueNameFormatter.FormatDeadLetterQueueName(queueName);
 
+        return await GetCompanionQueue(deadLetterQueueName, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The load folds error and dead-letter queues into their base queue, so a companion is read
+    /// from the broker when the cache does not hold it, and is not added to the queue list. A
+    /// namespace without the companion gives null.
+    /// </summary>
+    async Task<QueueMetadata?> GetCompanionQueue(string queueName, CancellationToken cancellationToken)
+    {
         lock (_queues)
-            return _queues.TryGetValue(deadLetterQueueName, out var metadata)
-                ? metadata
-                : null;
+            if (_queues.TryGetValue(queueName, out var metadata))
+                return metadata;
+
+        var properties = await _hostConfiguration.GetQueue(queueName, cancellationToken).ConfigureAwait(false);
+        if (properties is null)
+            return null;
+
+        var runtime = await _hostConfiguration.GetQueueRuntimeProperties(queueName, cancellationToken).ConfigureAwait(false);
+
+        return CreateQueueMetadata(properties, runtime, null, null, DateTime.UtcNow);
     }
 
     Lazy<Task> ResetLoadQueueMetadata()
