@@ -27,7 +27,7 @@ public static class MassTransitWebApplicationExtensions
         var basePath = options.GetFormattedBasePath();
         // The negative order places these routes ahead of default-order endpoints when matching,
         // and they are left out of API descriptions.
-        var api = builder.MapGroup(string.Concat(basePath, "/api")).WithOrder(order).ExcludeFromDescription();
+        var api = builder.MapGroup(string.Concat(basePath.TrimEnd('/'), "/api")).WithOrder(order).ExcludeFromDescription();
 
         if (options.RequireAuthorization)
         {
@@ -119,11 +119,11 @@ public static class MassTransitWebApplicationExtensions
         app.UseRewriter(redirectOptions);
 
         // Files come from "masstransit-wwwroot" next to the application binaries and are served
-        // under the base path.
+        // under the base path; the root "/" is an empty request path, which may not end in a slash.
         app.UseStaticFiles(new StaticFileOptions
         {
             FileProvider = new PhysicalFileProvider(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "masstransit-wwwroot")),
-            RequestPath = basePath
+            RequestPath = basePath.TrimEnd('/')
         });
 
         app.MapMassTransitEndpoints(options, configure);

@@ -116,7 +116,7 @@ public class ServiceBusRequeueTransport :
     /// shows them. The ids and the filter narrow the match further; a filter value matches a fault
     /// header of equal text, and "(unknown)" matches a missing header.
     /// </summary>
-    static bool IsMatch(ServiceBusReceivedMessage message, RequeueTransportSpecification specification, string sourceQueueType)
+    internal static bool IsMatch(ServiceBusReceivedMessage message, RequeueTransportSpecification specification, string sourceQueueType)
     {
         var isFault = IsFault(message);
         if ((sourceQueueType == "error" && !isFault) || (sourceQueueType == "dead-letter" && isFault))

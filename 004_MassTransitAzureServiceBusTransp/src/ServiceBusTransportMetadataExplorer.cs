@@ -176,7 +176,7 @@ public class ServiceBusTransportMetadataExplorer :
 
         (int offset, int count) = NormalizePaging(page, pageSize);
 
-        return GetQueueMessagesInternal(queueName, queueType, offset, count, cancellationToken);
+        return GetQueueMessagesInternal(queueName, queueType, offset, count, cancellationToken, filterSpecification);
     }
 
     public async Task<TransportMessageSummaryMetadata> GetMessageSummary(string? queueName = null, CancellationToken cancellationToken = default)
@@ -318,7 +318,7 @@ public class ServiceBusTransportMetadataExplorer :
     }
 
     async Task<TransportMessageMetadataResult?> GetQueueMessagesInternal(string queueName, string? queueType, int offset, int count,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken, MessageFilterSpecification? filterSpecification)
     {
         try
         {
@@ -343,15 +343,17 @@ public class ServiceBusTransportMetadataExplorer :
                 }
                 else if (normalizedType == "dead-letter")
                 {
-                    // When no separate dead-letter queue is found the totals stay zero, even
-                    // though CreatePeekReceiver falls back to the queue's built-in dead-letter
-                    // subqueue in that case.
+                    // When no separate dead-letter queue is found, CreatePeekReceiver falls back
+                    // to the queue's built-in dead-letter subqueue, so the queue's dead-lettered
+                    // count is the total.
                     var queue = await _queueCache.GetDeadLetterQueue(queueName, cancellationToken).ConfigureAwait(false);
                     if (queue != null)
                     {
                         maxDeliveryCount = queue.QueueMaxDeliveryCount ?? 0;
                         totalCount = queue.Ready;
                     }
+                    else
+                        totalCount = (await _queueCache.Get(queueName, cancellationToken).ConfigureAwait(false)).DeadLettered;
                 }
                 else if (normalizedType == "error")
                 {
@@ -361,6 +363,8 @@ public class ServiceBusTransportMetadataExplorer :
                         maxDeliveryCount = queue.QueueMaxDeliveryCount ?? 0;
                         totalCount = queue.Ready;
                     }
+                    else
+                        totalCount = (await _queueCache.Get(queueName, cancellationToken).ConfigureAwait(false)).DeadLettered;
                 }
                 else
                 {
@@ -392,15 +396,17 @@ public class ServiceBusTransportMetadataExplorer :
                     fromSequenceNumber = skipped[^1].SequenceNumber + 1;
                 }
 
-                // The page is filtered after peeking, so an error or dead-letter page can hold
-                // fewer than count items even when more matching messages exist further on.
+                // The page is filtered after peeking, by queue type and by the filter specification
+                // as a requeue matches it, so a page can hold fewer than count items even when more
+                // matching messages exist further on.
                 var messages = await receiver.PeekMessagesAsync(count, fromSequenceNumber, cancellationToken).ConfigureAwait(false);
+                var filter = new RequeueTransportSpecification { MessageId = filterSpecification?.MessageId, FilterSpecification = filterSpecification };
 
                 return new TransportMessageMetadataResult
                 {
                     TotalCount = (int)Math.Min(int.MaxValue, totalCount),
                     Items = messages
-                        .Where(message => ShouldIncludeMessage(message, normalizedType))
+                        .Where(message => ShouldIncludeMessage(message, normalizedType) && ServiceBusRequeueTransport.IsMatch(message, filter, normalizedType))
                         .Select(message => MapTransportMessage(queueName, normalizedType, (int)maxDeliveryCount, message))
                         .ToList()
                 };

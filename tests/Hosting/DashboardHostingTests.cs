@@ -45,6 +45,15 @@ public class DashboardHostingTests :
     }
 
     [Fact]
+    public async Task The_site_root_as_base_path_serves_the_api_and_files_from_the_root()
+    {
+        using var host = Host(options => options.BasePath = "/");
+
+        Assert.Equal(HttpStatusCode.OK, await Send(host, HttpMethod.Get, "/api/buses", null));
+        Assert.Equal(HttpStatusCode.OK, await Send(host, HttpMethod.Get, "/index.html", null));
+    }
+
+    [Fact]
     public async Task Require_authorization_challenges_anonymous_callers_and_forbids_those_failing_the_policy()
     {
         using var host = Host(options =>

@@ -1,10 +1,13 @@
 namespace MassTransit.Tests.Jobs;
 
 using System.Net;
+using Example.Orders;
 using MassTransit.AspNetCore.Services;
+using MassTransit.JobService;
 using MassTransit.Metadata;
 using MassTransit.Tests.Dashboard;
 using Microsoft.Extensions.DependencyInjection;
+using Stubs.Bus;
 
 
 public class JobTests :
@@ -54,6 +57,19 @@ public class JobTests :
         var jobConsumer = (await _host.Get($"{Api}/endpoints/archive-orders")).GetProperty("jobConsumers").EnumerateArray().Single();
         Assert.Equal("StartJobConsumer<ArchiveOrders>", jobConsumer.GetProperty("typeName").GetString());
         Assert.Equal("ArchiveOrders", jobConsumer.GetProperty("messageTypes")[0].GetProperty("typeName").GetString());
+    }
+
+    [Fact]
+    public void A_job_consumer_files_a_message_type_other_than_its_job_with_the_job_consumer()
+    {
+        var endpoint = new ReceiveEndpointMetadata();
+        var observer = new EndpointMetadataObserver(new BusMetadata(typeof(IBus), "bus"), endpoint);
+
+        observer.ConsumerConfigured(new StubConsumerConfigurator<StartJobConsumer<ArchiveOrders>>());
+        observer.ConsumerMessageConfigured(new StubConsumerMessageConfigurator<StartJobConsumer<ArchiveOrders>, SubmitOrder>());
+
+        Assert.Equal([typeof(SubmitOrder)], endpoint.JobConsumers[typeof(StartJobConsumer<ArchiveOrders>)].Messages.Keys);
+        Assert.Equal([typeof(SubmitOrder)], endpoint.MessageTypes.Keys);
     }
 
     [Fact]

@@ -1,8 +1,12 @@
 namespace MassTransit.Tests.ServiceBus;
 
 using System.Net;
+using System.Reflection;
 using System.Text.Json;
 using Dashboard;
+using MassTransit.AspNetCore.Services;
+using MassTransit.Metadata;
+using Microsoft.Extensions.DependencyInjection;
 
 
 /// <summary>
@@ -72,12 +76,23 @@ public class ServiceBusRouteTests :
         Assert.Contains(edges, x => x.Item1 == "source:order-events" && x.Item2!.StartsWith("subscription:order-events:audit"));
     }
 
+    [Fact]
+    public async Task Sources_whose_names_differ_only_in_case_and_spaces_make_one_topology_node()
+    {
+        var explorer = SourcesTwice.Over<IBusMetadataExplorer>(_host.Services.GetRequiredService<IBusMetadataExplorer>());
+
+        var graph = await new MassTransitQueueService(explorer).GetTopologyGraph("bus");
+
+        Assert.Equal("topic", Assert.Single(graph.Nodes, x => x.Type == "source").SourceType);
+    }
+
     [Theory]
     [InlineData("messages?queueName=all", 0, 0)]
     [InlineData("queues/orders/messages?queueType=queue", 2, 2)]
     [InlineData("queues/orders/messages?queueType=error", 1, 1)]
-    [InlineData("queues/payments/messages?queueType=error", 2, 0)]
-    [InlineData("queues/payments/messages?queueType=deadletter", 1, 0)]
+    [InlineData("queues/orders/messages?queueType=queue&messageType=Example.ShipOrder", 0, 2)]
+    [InlineData("queues/payments/messages?queueType=error", 2, 3)]
+    [InlineData("queues/payments/messages?queueType=deadletter", 1, 3)]
     [InlineData("messages?queueName=order-events/Subscriptions/audit&queueType=%20Error%20", 1, 1)]
     [InlineData("sources/order-events/subscriptions/audit/messages", 2, 2)]
     public async Task Messages_are_read_by_queue_and_queue_type(string path, int count, int totalCount)
@@ -146,4 +161,44 @@ public class ServiceBusRouteTests :
     }
 
     static long Long(JsonElement element, string name) => element.GetProperty(name).GetInt64();
+
+
+    /// <summary>
+    /// The bus explorer whose transport lists each source twice, the second time in upper case and
+    /// with a trailing space.
+    /// </summary>
+    public class SourcesTwice :
+        DispatchProxy
+    {
+        object _target = null!;
+
+        public static T Over<T>(object target)
+        {
+            var proxy = Create<T, SourcesTwice>();
+            ((SourcesTwice)(object)proxy!)._target = target;
+
+            return proxy;
+        }
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+        {
+            var result = targetMethod!.Invoke(_target, args);
+
+            return targetMethod.Name switch
+            {
+                nameof(IBusMetadataExplorer.GetTransportMetadataExplorer) => Over<ITransportMetadataExplorer>(result!),
+                nameof(ITransportMetadataExplorer.GetSources) => Twice((Task<SourceMetadataResult?>)result!),
+                _ => result
+            };
+        }
+
+        static async Task<SourceMetadataResult?> Twice(Task<SourceMetadataResult?> sources)
+        {
+            var result = (await sources)!;
+            result.Items = [..result.Items, ..result.Items.Select(x => new SourceMetadata { SourceName = x.SourceName.ToUpperInvariant() + " ", SourceType = x.SourceType })];
+            result.TotalCount = result.Items.Count;
+
+            return result;
+        }
+    }
 }

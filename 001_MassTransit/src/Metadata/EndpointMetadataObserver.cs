@@ -87,9 +87,9 @@ public class EndpointMetadataObserver :
         where TMessage : class
     {
         var consumerType = typeof(TConsumer);
-        // Matched against the closed type for this message, so the message is routed to the same
-        // map its consumer was filed in.
-        if (consumerType == typeof(StartJobConsumer<TMessage>))
+        // Matched as in ConsumerConfigured, so the message is routed to the same map its consumer
+        // was filed in, whatever message type the job consumer is configured for.
+        if (consumerType.IsGenericType && consumerType.GetGenericTypeDefinition() == typeof(StartJobConsumer<>))
         {
             // A message whose consumer was never recorded is skipped entirely, including the
             // endpoint's message type list.

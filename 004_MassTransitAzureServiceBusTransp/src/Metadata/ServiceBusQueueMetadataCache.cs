@@ -102,14 +102,15 @@ public class ServiceBusQueueMetadataCache
     /// </summary>
     Task LoadExistingQueues()
     {
-        // A faulted or canceled load is cached by the Lazy like any other result, so it is
-        // replaced here, or every later call would get the same failed task back.
+        // A finished load is cached by the Lazy like any other result, so a faulted or canceled
+        // one, or a finished one once a refresh is due, is replaced here, or every later call
+        // would get the same task back.
         var loadQueues = _loadQueueMetadata.Value;
-        if (loadQueues.IsFaulted || loadQueues.IsCanceled)
+        if (loadQueues.IsFaulted || loadQueues.IsCanceled || (loadQueues.IsCompletedSuccessfully && IsRefreshNeeded))
             lock (this)
             {
                 loadQueues = _loadQueueMetadata.Value;
-                if (loadQueues.IsFaulted || loadQueues.IsCanceled)
+                if (loadQueues.IsFaulted || loadQueues.IsCanceled || (loadQueues.IsCompletedSuccessfully && IsRefreshNeeded))
                     loadQueues = ResetLoadQueueMetadata().Value;
             }
 

@@ -103,20 +103,20 @@ public class ServiceBusSubscriptionMetadataCache
     }
 
     /// <summary>
-    /// Returns the shared load task, replacing it only when it faulted or was canceled, so a failed
-    /// load is retried on the next call while a successful or running one is reused. The second
-    /// check under the lock keeps two callers that both saw the failure from each creating a new
-    /// load.
+    /// Returns the shared load task, replacing it when it faulted or was canceled, or finished and a
+    /// refresh is due, so a failed or stale load is run again while a running one is reused. The
+    /// second check under the lock keeps two callers that both saw such a task from each creating a
+    /// new load.
     /// </summary>
     Task LoadExistingSubscriptions()
     {
         var task = _loadSourceMetadata.Value;
-        if (task.IsFaulted || task.IsCanceled)
+        if (task.IsFaulted || task.IsCanceled || (task.IsCompletedSuccessfully && IsRefreshNeeded))
             lock (this)
             {
                 task = _loadSourceMetadata.Value;
 
-                if (task.IsFaulted || task.IsCanceled)
+                if (task.IsFaulted || task.IsCanceled || (task.IsCompletedSuccessfully && IsRefreshNeeded))
                     task = ResetLoadSourceMetadata().Value;
             }
 
@@ -133,9 +133,11 @@ public class ServiceBusSubscriptionMetadataCache
         var topics = await _topicMetadataCache.GetTopics(cancellationToken).ConfigureAwait(false);
 
         // One timestamp is taken for the whole pass, so every subscription loaded here ages out
-        // together.
+        // together. Topics and subscriptions deleted from the namespace are dropped, so the map
+        // is filled anew.
         var lastUpdated = DateTime.UtcNow;
-        _lastRefreshed = lastUpdated;
+        lock (_topics)
+            _topics.Clear();
 
         foreach (var topic in topics)
         {
@@ -160,9 +162,13 @@ public class ServiceBusSubscriptionMetadataCache
 
             foreach (var subscription in subscriptionProperties)
             {
-                // Subscriptions already in the cache are left as they are; this pass only adds
-                // names not yet present.
-                if (!topicEntry.Subscriptions.TryGetValue(subscription.SubscriptionName, out _))
+                // Subscriptions fetched on their own during this pass are left as they are; this
+                // pass only adds names not yet present.
+                bool isCached;
+                lock (_topics)
+                    isCached = topicEntry.Subscriptions.TryGetValue(subscription.SubscriptionName, out _);
+
+                if (!isCached)
                 {
                     // The runtime entry may be missing, leaving runtime null; the message counts
                     // then stay null, and the reported properties treat them as zero.
@@ -175,6 +181,9 @@ public class ServiceBusSubscriptionMetadataCache
                 }
             }
         }
+
+        // Set only once every topic is read, so callers during the load wait for it.
+        _lastRefreshed = lastUpdated;
     }
 
     /// <summary>

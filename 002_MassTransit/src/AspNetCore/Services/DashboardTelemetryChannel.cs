@@ -18,15 +18,15 @@ public class DashboardTelemetryChannel :
         // The configured capacity can raise the buffer size but never lower it below 1024, so a
         // value of 10 still gives 1024 slots.
         var capacity = Math.Max(options.Value.Telemetry.ChannelCapacity, 1024);
-        // When the buffer is full, the oldest event is dropped so the newest can be written.
-        // Producers are never blocked.
+        // When the buffer is full, the oldest event is dropped and counted so the newest can be
+        // written. Producers are never blocked.
         _channel = Channel.CreateBounded<DashboardTelemetryEvent>(new BoundedChannelOptions(capacity)
         {
             SingleReader = true,
             SingleWriter = false,
             FullMode = BoundedChannelFullMode.DropOldest,
             AllowSynchronousContinuations = false
-        });
+        }, _ => Interlocked.Increment(ref _droppedEvents));
     }
 
     public ChannelReader<DashboardTelemetryEvent> Reader => _channel.Reader;

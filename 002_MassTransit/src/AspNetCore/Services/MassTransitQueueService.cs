@@ -263,10 +263,12 @@ public class MassTransitQueueService : IQueueService
         var edges = new Dictionary<string, TopologyGraphEdgeResponse>(StringComparer.OrdinalIgnoreCase);
         var inboundByNode = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
         var outboundByNode = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
-        // Keys here must be unique ignoring case, because ToDictionary throws on a repeated key.
-        // Names are trimmed to match the labels that AddNode is given.
+        // Names are trimmed to match the labels that AddNode is given. Names that differ only in
+        // case or surrounding spaces keep the first source's type, as ToDictionary throws on a
+        // repeated key.
         var sourceTypeByName = sources
             .Where(x => !string.IsNullOrWhiteSpace(x.SourceName))
+            .DistinctBy(x => NormalizeGroupValue(x.SourceName, string.Empty), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(x => NormalizeGroupValue(x.SourceName, string.Empty), x => x.SourceType, StringComparer.OrdinalIgnoreCase);
 
         // The first call for an id fixes its label and type, and later calls only return the id.
