@@ -173,7 +173,7 @@ public class FlowService(IOptions<MassTransitDashboardOptions> options) : IFlowS
         }
     }
 
-    public async Task WriteSseStream(string busName, Microsoft.AspNetCore.Http.HttpResponse response, CancellationToken cancellationToken)
+    public async Task WriteSseStream(string busName, HttpResponse response, CancellationToken cancellationToken)
     {
         response.Headers.ContentType = "text/event-stream";
         response.Headers.CacheControl = "no-cache";

@@ -103,7 +103,7 @@ public class HealthService(
         if (endpointsValue is not BusHealthCheck.EndpointDictionary endpoints)
             return new List<HealthEndpointResponse>();
 
-        var ret = new List<HealthEndpointResponse>();
+        var endpointResponses = new List<HealthEndpointResponse>();
         foreach (var endpoint in endpoints)
         {
             if (string.IsNullOrWhiteSpace(endpoint.Key) || endpoint.Value is null)
@@ -122,7 +122,7 @@ public class HealthService(
             if (status == HealthStatus.Degraded && string.Equals(endpointStatus, HealthStatus.Healthy.ToString(), StringComparison.OrdinalIgnoreCase))
                 continue;
 
-            ret.Add(new HealthEndpointResponse
+            endpointResponses.Add(new HealthEndpointResponse
             {
                 Name = endpoint.Key,
                 Status = endpointStatus,
@@ -130,7 +130,7 @@ public class HealthService(
             });
         }
 
-        return ret
+        return endpointResponses
             .OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }

@@ -43,7 +43,7 @@ namespace MassTransit.AspNetCore.Services
             return jobsResult.Items
                 .Select(x =>
                 {
-                    var jobModel = new JobModel
+                    return new JobModel
                     {
                         Id = x.JobId.ToString("D"),
                         JobTypeId = x.JobTypeId.ToString("D"),
@@ -70,8 +70,6 @@ namespace MassTransit.AspNetCore.Services
                         NextRun = x.NextStartDate,
                         Enabled = IsEnabled(x.CurrentState, x.EndDate),
                     };
-
-                    return jobModel;
                 })
                 .OrderByDescending(x => x.IsRunning)
                 .ThenByDescending(x => x.IsWaiting)
@@ -274,13 +272,13 @@ namespace MassTransit.AspNetCore.Services
 
                     // Cancel is offered for running or waiting jobs, and for states that mention
                     // scheduled or starting.
-                    var isStartingOrScheduled =
+                    var canCancel =
                         isRunning ||
                         isWaiting ||
                         currentState.Contains("Scheduled", StringComparison.OrdinalIgnoreCase) ||
                         currentState.Contains("Starting", StringComparison.OrdinalIgnoreCase);
 
-                    var jobModel = new JobModel
+                    return new JobModel
                     {
                         Id = job.JobId.ToString("D"),
                         IsRecurring = job.IsRecurring,
@@ -292,7 +290,7 @@ namespace MassTransit.AspNetCore.Services
                         JobState = (Dictionary<string, object>)job.JobState,
                         IsRunning = isRunning,
                         IsWaiting = isWaiting,
-                        CanCancel = isStartingOrScheduled,
+                        CanCancel = canCancel,
                         Submitted = job.Submitted,
                         Started = job.Started,
                         Completed = job.Completed,
@@ -304,8 +302,6 @@ namespace MassTransit.AspNetCore.Services
                         Enabled = !currentState.Contains("Canceled", StringComparison.OrdinalIgnoreCase) &&
                                   (!job.EndDate.HasValue || job.EndDate.Value > DateTime.UtcNow)
                     };
-
-                    return jobModel;
                 }
                 catch
                 {

@@ -59,9 +59,7 @@ public class MassTransitQueueService : IQueueService
         if (explorer is null)
             return null;
 
-        var metadata = await explorer.GetQueue(queueName, cancellationToken).ConfigureAwait(false);
-
-        return metadata;
+        return await explorer.GetQueue(queueName, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<PaginatedResult<SourceMetadata>> GetSources(int page = 1, int pageSize = 20, string? busName = null, CancellationToken cancellationToken = default)
@@ -101,9 +99,7 @@ public class MassTransitQueueService : IQueueService
         if (explorer is null)
             return null;
 
-        var metadata = await explorer.GetSource(sourceName, cancellationToken).ConfigureAwait(false);
-
-        return metadata;
+        return await explorer.GetSource(sourceName, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<PaginatedResult<SubscriptionMetadata>> GetSubscriptions(int page = 1, int pageSize = 20, string? busName = null, CancellationToken cancellationToken = default)
@@ -553,8 +549,7 @@ public class MassTransitQueueService : IQueueService
         if (explorer is null)
             return new TransportMessageSummaryMetadata();
 
-        var metadata = await explorer.GetMessageSummary(queueName, cancellationToken).ConfigureAwait(false);
-        return metadata;
+        return await explorer.GetMessageSummary(queueName, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -721,8 +716,7 @@ public class MassTransitQueueService : IQueueService
         var explorer = _metadataExplorer.GetTransportMetadataExplorer(busName)
                        ?? throw new InvalidOperationException("No transport metadata explorer is available for the selected bus");
 
-        var requeued = await explorer.RequeueMessage(messageDeliveryId, targetQueueType, cancellationToken).ConfigureAwait(false);
-        return requeued;
+        return await explorer.RequeueMessage(messageDeliveryId, targetQueueType, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<int> RequeueMessages(string queueName, string sourceQueueType, int messageCount, string? busName = null, string targetQueueType = "queue", CancellationToken cancellationToken = default)
@@ -740,8 +734,7 @@ public class MassTransitQueueService : IQueueService
         var explorer = _metadataExplorer.GetTransportMetadataExplorer(busName)
                        ?? throw new InvalidOperationException("No transport metadata explorer is available for the selected bus");
 
-        var requeued = await explorer.RequeueMessages(queueName, sourceQueueType, messageCount, targetQueueType, cancellationToken).ConfigureAwait(false);
-        return requeued;
+        return await explorer.RequeueMessages(queueName, sourceQueueType, messageCount, targetQueueType, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<int> PurgeQueue(string queueName, string? queueType = null, string? busName = null, CancellationToken cancellationToken = default)
@@ -752,8 +745,7 @@ public class MassTransitQueueService : IQueueService
         var explorer = _metadataExplorer.GetTransportMetadataExplorer(busName)
                        ?? throw new InvalidOperationException("No transport metadata explorer is available for the selected bus");
 
-        var purged = await explorer.PurgeQueue(queueName, queueType, cancellationToken).ConfigureAwait(false);
-        return purged;
+        return await explorer.PurgeQueue(queueName, queueType, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -149,13 +149,13 @@ public class MetricsService : IMetricsService
 
             // Rates use only the windowed bucket sums, while Totals below are lifetime counters
             // since the bus was first recorded.
-            var totalsReceived = points.Sum(x => x.Received);
-            var totalsConsumed = points.Sum(x => x.Consumed);
-            var totalsPublished = points.Sum(x => x.Published);
-            var totalsSent = points.Sum(x => x.Sent);
-            var totalsFaulted = points.Sum(x => x.Faulted);
+            var windowReceived = points.Sum(x => x.Received);
+            var windowConsumed = points.Sum(x => x.Consumed);
+            var windowPublished = points.Sum(x => x.Published);
+            var windowSent = points.Sum(x => x.Sent);
+            var windowFaulted = points.Sum(x => x.Faulted);
 
-            var snapshot = new MetricsSnapshotResponse
+            return new MetricsSnapshotResponse
             {
                 BusName = busName,
                 Timestamp = DateTimeOffset.UtcNow,
@@ -176,11 +176,11 @@ public class MetricsService : IMetricsService
                 },
                 Rates = new MetricsRatesResponse
                 {
-                    ReceivedPerSecond = totalsReceived / (double)effectiveWindowSeconds,
-                    ConsumedPerSecond = totalsConsumed / (double)effectiveWindowSeconds,
-                    PublishedPerSecond = totalsPublished / (double)effectiveWindowSeconds,
-                    SentPerSecond = totalsSent / (double)effectiveWindowSeconds,
-                    FaultedPerSecond = totalsFaulted / (double)effectiveWindowSeconds
+                    ReceivedPerSecond = windowReceived / (double)effectiveWindowSeconds,
+                    ConsumedPerSecond = windowConsumed / (double)effectiveWindowSeconds,
+                    PublishedPerSecond = windowPublished / (double)effectiveWindowSeconds,
+                    SentPerSecond = windowSent / (double)effectiveWindowSeconds,
+                    FaultedPerSecond = windowFaulted / (double)effectiveWindowSeconds
                 },
                 Points = points,
                 Endpoints = state.Endpoints
@@ -218,8 +218,6 @@ public class MetricsService : IMetricsService
                     })
                     .ToList()
             };
-
-            return snapshot;
         }
     }
 

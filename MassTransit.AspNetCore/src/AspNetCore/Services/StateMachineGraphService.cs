@@ -91,9 +91,9 @@ namespace MassTransit.AspNetCore.Services
 
             // The same state machine may be hosted on several endpoints; grouping by id merges
             // them into one descriptor, keeping the first endpoint's metadata.
-            var descriptors = bus.Endpoints
+            return bus.Endpoints
                 .SelectMany(endpoint => endpoint.SagaStateMachines.Values.Select(metadata => (endpoint.Name, metadata)))
-                .GroupBy(x => GetStateMachineId(x.metadata), x => x, StringComparer.Ordinal)
+                .GroupBy(x => GetStateMachineId(x.metadata), StringComparer.Ordinal)
                 .Select(group =>
                 {
                     var first = group.First().metadata;
@@ -108,8 +108,6 @@ namespace MassTransit.AspNetCore.Services
                 })
                 .OrderBy(x => x.Metadata.StateMachineTypeName, StringComparer.OrdinalIgnoreCase)
                 .ToList();
-
-            return descriptors;
         }
 
         /// <summary>
@@ -123,12 +121,10 @@ namespace MassTransit.AspNetCore.Services
             // is for some generic or dynamic types.
             var value = metadata.StateMachineType.AssemblyQualifiedName ?? metadata.StateMachineType.FullName ?? metadata.StateMachineType.Name;
             var bytes = Encoding.UTF8.GetBytes(value);
-            var id = Convert.ToBase64String(bytes)
+            return Convert.ToBase64String(bytes)
                 .TrimEnd('=')
                 .Replace('+', '-')
                 .Replace('/', '_');
-
-            return id;
         }
 
         sealed record StateMachineDescriptor(string StateMachineId, SagaStateMachineMetadata Metadata, IReadOnlyList<string> EndpointNames);
