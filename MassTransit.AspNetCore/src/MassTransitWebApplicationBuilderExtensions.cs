@@ -20,7 +20,7 @@ namespace MassTransit
             // default.
             if (configure is not null)
             {
-                optionsBuilder.Configure(options => configure(options));
+                optionsBuilder.Configure(configure);
             }
 
             services.AddScoped<IQueueService, MassTransitQueueService>();
@@ -48,7 +48,7 @@ namespace MassTransit
 
             if (configure is not null)
             {
-                optionsBuilder.Configure(options => configure(options));
+                optionsBuilder.Configure(configure);
             }
 
             return services;

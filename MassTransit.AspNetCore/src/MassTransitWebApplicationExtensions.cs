@@ -27,7 +27,7 @@ public static class MassTransitWebApplicationExtensions
         var basePath = options.GetFormattedBasePath();
         // The negative order places these routes ahead of default-order endpoints when matching,
         // and they are left out of API descriptions.
-        var api = builder.MapGroup(string.Concat(basePath.TrimEnd('/'), "/api")).WithOrder(order).ExcludeFromDescription();
+        var api = builder.MapGroup(basePath.TrimEnd('/') + "/api").WithOrder(order).ExcludeFromDescription();
 
         if (options.RequireAuthorization)
         {

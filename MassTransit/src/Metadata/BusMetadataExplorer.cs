@@ -130,8 +130,8 @@ public class BusMetadataExplorer :
         // The metrics factory is optional; endpoint metadata is still recorded when no factory is
         // registered.
         IEndpointMetricsObserverFactory? metricsFactory = context.GetService(typeof(IEndpointMetricsObserverFactory)) as IEndpointMetricsObserverFactory;
-        var endpointTransportListener = new MetadataEndpointConfigurationObserver(busMetadata, metricsFactory);
-        configurator.ConnectEndpointConfigurationObserver(endpointTransportListener);
+        var endpointConfigurationObserver = new MetadataEndpointConfigurationObserver(busMetadata, metricsFactory);
+        configurator.ConnectEndpointConfigurationObserver(endpointConfigurationObserver);
     }
 
     private static (Type busType, string busName) GetBusTypeAndName(IBusRegistrationContext context)

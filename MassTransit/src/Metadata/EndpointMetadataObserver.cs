@@ -135,7 +135,7 @@ public class EndpointMetadataObserver :
         var sagaType = typeof(TSaga);
 
         // A saga already recorded as a state machine is not also listed as a plain saga.
-        if (_metadata.SagaStateMachines.TryGetValue(sagaType, out var sagaStateMachineMetadata))
+        if (_metadata.SagaStateMachines.TryGetValue(sagaType, out _))
             return;
 
         var sagaMetadata = new SagaMetadata(sagaType, TypeCache<TSaga>.ShortName);

@@ -60,7 +60,7 @@ public static class BusEndpointRouteBuilderExtensions
                 // The second BusModel argument is true here and false in GetBuses, which
                 // distinguishes the single-bus view from the list.
                 var model = bus is not null ? new BusModel(bus, true) : null;
-                if (model != default)
+                if (model is not null)
                     return Task.FromResult(Results.Ok(model));
 
                 return Task.FromResult(Results.NotFound(busName));

@@ -95,11 +95,11 @@ public static class JobEndpointRouteBuilderExtensions
         {
             try
             {
-                var response = await jobsService.CancelJob(busName, id, cancellationToken: cancellationToken).ConfigureAwait(false);
+                var canceled = await jobsService.CancelJob(busName, id, cancellationToken: cancellationToken).ConfigureAwait(false);
 
                 // The service's boolean result is wrapped as { Success } with 200 even when it is
                 // false; only ArgumentException yields 400.
-                return Results.Ok(new { Success = response });
+                return Results.Ok(new { Success = canceled });
             }
             catch (ArgumentException exception)
             {

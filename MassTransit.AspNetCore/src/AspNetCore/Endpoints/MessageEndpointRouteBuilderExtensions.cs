@@ -158,7 +158,7 @@ namespace MassTransit.AspNetCore.Endpoints
                 IQueueService queueService,
                 CancellationToken cancellationToken)
             {
-                var p = page ?? 1;
+                var pageValue = page ?? 1;
                 var size = pageSize ?? 20;
 
                 // Construct the queue name in the format sourceName/Subscriptions/subscriptionName
@@ -166,7 +166,7 @@ namespace MassTransit.AspNetCore.Endpoints
 
                 // The filter is passed as null, so only the subscription path and the
                 // "subscription" queue type narrow the result.
-                var result = await queueService.GetQueueMessages(queueName, "subscription", p, size, busName, cancellationToken, null)
+                var result = await queueService.GetQueueMessages(queueName, "subscription", pageValue, size, busName, cancellationToken, null)
                     .ConfigureAwait(false);
 
                 return Results.Ok(result);

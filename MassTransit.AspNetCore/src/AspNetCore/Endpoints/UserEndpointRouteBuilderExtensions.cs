@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using MassTransit.AspNetCore.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
@@ -56,13 +57,13 @@ public static class UserEndpointRouteBuilderExtensions
 
         // Tries the long-form email claim type first, then the short "email" claim; either may be
         // absent, leaving Email null.
-        var email = principal.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress")?.Value
+        var email = principal.FindFirst(ClaimTypes.Email)?.Value
                     ?? principal.FindFirst("email")?.Value;
 
         // Falls back through the name claims, then the email, then the first claim value of any
         // type; Name stays null only when the principal has no claims at all.
         var name = principal.Identity?.Name
-                   ?? principal.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name")?.Value
+                   ?? principal.FindFirst(ClaimTypes.Name)?.Value
                    ?? principal.FindFirst("preferred_username")?.Value
                    ?? principal.FindFirst("name")?.Value
                    ?? email

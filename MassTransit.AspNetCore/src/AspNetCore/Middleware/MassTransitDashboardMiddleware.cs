@@ -53,7 +53,7 @@ public class MassTransitDashboardMiddleware
                     // request is stopped with a 500 rather than let through.
                     if (authorizationService == null)
                     {
-                        context.Response.StatusCode = 500;
+                        context.Response.StatusCode = StatusCodes.Status500InternalServerError;
                         return;
                     }
 

@@ -6,7 +6,7 @@ namespace Microsoft.AspNetCore.OpenApi.Generated
 {
     /// Parses a JSON example string, falling back to a quoted string literal.
     [GeneratedCodeAttribute("Microsoft.AspNetCore.OpenApi.SourceGenerators, Version=10.0.0.0, Culture=neutral, PublicKeyToken=adb9793829ddae60", "10.0.0.0")]
-    internal static class JsonExampleParser
+    internal static class JsonNodeExtensions
     {
         public static JsonNode? Parse(this string? json)
         {

@@ -8,7 +8,7 @@ using Microsoft.OpenApi;
 namespace Microsoft.AspNetCore.OpenApi.Generated
 {
     [GeneratedCodeAttribute("Microsoft.AspNetCore.OpenApi.SourceGenerators, Version=10.0.0.0, Culture=neutral, PublicKeyToken=adb9793829ddae60", "10.0.0.0")]
-    internal class OperationDocTransformer : IOpenApiOperationTransformer
+    internal class XmlCommentOperationTransformer : IOpenApiOperationTransformer
     {
         public Task TransformAsync(OpenApiOperation operation, OpenApiOperationTransformerContext context, CancellationToken cancellationToken)
         {
@@ -20,7 +20,7 @@ namespace Microsoft.AspNetCore.OpenApi.Generated
                 return Task.CompletedTask;
             }
 
-            if (DocCommentStore.Cache.TryGetValue(DocumentationIds.NormalizeDocId(DocumentationIds.CreateDocumentationId(actionMethodInfo)), out var methodComment))
+            if (XmlCommentCache.Cache.TryGetValue(DocumentationCommentIdHelper.NormalizeDocId(DocumentationCommentIdHelper.CreateDocumentationId(actionMethodInfo)), out var methodComment))
             {
                 if (methodComment.Summary is string summary)
                 {
@@ -37,20 +37,18 @@ namespace Microsoft.AspNetCore.OpenApi.Generated
                     operation.Description = remarks;
                 }
 
-                var @params = methodComment.Parameters;
-                if (@params is not null && @params.Count > 0)
+                if (methodComment.Parameters is { Count: > 0 })
                 {
                     foreach (var parameterComment in methodComment.Parameters)
                     {
-                        var parameterInfo = actionMethodInfo.GetParameters().SingleOrDefault(info => info.Name == parameterComment.Name);
                         var actionParameter = operation.Parameters?.SingleOrDefault(parameter => parameter.Name == parameterComment.Name);
                         if (actionParameter != null)
                         {
-                            var schemaAwareParameter = OperationDocTransformer.UnwrapOpenApiParameter(actionParameter);
+                            var schemaAwareParameter = UnwrapOpenApiParameter(actionParameter);
                             schemaAwareParameter.Description = parameterComment.Description;
-                            if (parameterComment.Example is { } exampleEx)
+                            if (parameterComment.Example is { } exampleJson)
                             {
-                                schemaAwareParameter.Example = JsonExampleParser.Parse(exampleEx);
+                                schemaAwareParameter.Example = JsonNodeExtensions.Parse(exampleJson);
                             }
 
                             schemaAwareParameter.Deprecated = parameterComment.Deprecated;
@@ -58,11 +56,11 @@ namespace Microsoft.AspNetCore.OpenApi.Generated
                         else if (operation.RequestBody is { } body)
                         {
                             body.Description = parameterComment.Description;
-                            if (parameterComment.Example is { } paramEx)
+                            if (parameterComment.Example is { } exampleJson)
                             {
                                 foreach (var mediaType in body?.Content?.Values ?? [])
                                 {
-                                    mediaType.Example = JsonExampleParser.Parse(paramEx);
+                                    mediaType.Example = JsonNodeExtensions.Parse(exampleJson);
                                 }
                             }
                         }
@@ -103,8 +101,8 @@ namespace Microsoft.AspNetCore.OpenApi.Generated
                             var propertyName = modelMetadata.PropertyName;
                             if (containingType != null && propertyName != null)
                             {
-                                var documentId = DocumentationIds.CreateDocumentationId(containingType, propertyName);
-                                if (DocCommentStore.Cache.TryGetValue(DocumentationIds.NormalizeDocId(documentId), out var propertyComment))
+                                var documentId = DocumentationCommentIdHelper.CreateDocumentationId(containingType, propertyName);
+                                if (XmlCommentCache.Cache.TryGetValue(DocumentationCommentIdHelper.NormalizeDocId(documentId), out var propertyComment))
                                 {
                                     var partialParameter = operation.Parameters?.SingleOrDefault(p => p.Name == modelMetadata.Name);
                                     var description = propertyComment.Summary;
@@ -129,7 +127,7 @@ namespace Microsoft.AspNetCore.OpenApi.Generated
                                                 // Example could be an object or an array.
                                                 if (operation.RequestBody.Content?.Values is { } mediaTypes)
                                                 {
-                                                    var exampleNode = JsonExampleParser.Parse(example);
+                                                    var exampleNode = JsonNodeExtensions.Parse(example);
                                                     foreach (var mediaType in mediaTypes)
                                                     {
                                                         // No validation is performed against the examples, because there may be insufficient schema information at this point to validate against.
@@ -143,14 +141,14 @@ namespace Microsoft.AspNetCore.OpenApi.Generated
                                     {
                                         // Since this TransformAsync function runs before document transformers, the only way to get the openApi types is through
                                         // checking the underlying implementation.
-                                        var parameter = OperationDocTransformer.UnwrapOpenApiParameter(partialParameter);
+                                        var parameter = UnwrapOpenApiParameter(partialParameter);
                                         if (parameter != null)
                                         {
                                             parameter.Description = description;
                                             var example = propertyComment.Examples?.FirstOrDefault();
                                             if (example != null)
                                             {
-                                                parameter.Example = JsonExampleParser.Parse(example);
+                                                parameter.Example = JsonNodeExtensions.Parse(example);
                                             }
                                         }
                                     }

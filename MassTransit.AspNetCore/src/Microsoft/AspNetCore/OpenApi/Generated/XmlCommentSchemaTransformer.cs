@@ -4,20 +4,20 @@ using Microsoft.OpenApi;
 namespace Microsoft.AspNetCore.OpenApi.Generated
 {
     [GeneratedCodeAttribute("Microsoft.AspNetCore.OpenApi.SourceGenerators, Version=10.0.0.0, Culture=neutral, PublicKeyToken=adb9793829ddae60", "10.0.0.0")]
-    internal class SchemaDocTransformer : IOpenApiSchemaTransformer
+    internal class XmlCommentSchemaTransformer : IOpenApiSchemaTransformer
     {
         public Task TransformAsync(OpenApiSchema schema, OpenApiSchemaTransformerContext context, CancellationToken cancellationToken)
         {
-            if (DocCommentStore.Cache.TryGetValue(DocumentationIds.NormalizeDocId(DocumentationIds.CreateDocumentationId(context.JsonTypeInfo.Type)), out var typeComment))
+            if (XmlCommentCache.Cache.TryGetValue(DocumentationCommentIdHelper.NormalizeDocId(DocumentationCommentIdHelper.CreateDocumentationId(context.JsonTypeInfo.Type)), out var typeComment))
             {
                 schema.Description = typeComment.Summary;
                 if (typeComment.Examples?.FirstOrDefault() is { } example)
                 {
-                    schema.Example = JsonExampleParser.Parse(example);
+                    schema.Example = JsonNodeExtensions.Parse(example);
                 }
             }
 
-            if (context.JsonPropertyInfo?.AttributeProvider is System.Reflection.PropertyInfo propertyInfo && DocCommentStore.Cache.TryGetValue(DocumentationIds.NormalizeDocId(DocumentationIds.CreateDocumentationId(propertyInfo)), out var propertyComment))
+            if (context.JsonPropertyInfo?.AttributeProvider is System.Reflection.PropertyInfo propertyInfo && XmlCommentCache.Cache.TryGetValue(DocumentationCommentIdHelper.NormalizeDocId(DocumentationCommentIdHelper.CreateDocumentationId(propertyInfo)), out var propertyComment))
             {
                 var description = propertyComment.Summary;
                 if (!string.IsNullOrEmpty(description) && !string.IsNullOrEmpty(propertyComment.Value))
@@ -33,7 +33,7 @@ namespace Microsoft.AspNetCore.OpenApi.Generated
                     schema.Description = description;
                     if (propertyComment.Examples?.FirstOrDefault() is { } example)
                     {
-                        schema.Example = JsonExampleParser.Parse(example);
+                        schema.Example = JsonNodeExtensions.Parse(example);
                     }
                 }
                 else
@@ -45,7 +45,7 @@ namespace Microsoft.AspNetCore.OpenApi.Generated
                     }
                     if (propertyComment.Examples?.FirstOrDefault() is { } example)
                     {
-                        schema.Metadata["x-ref-example"] = JsonExampleParser.Parse(example);
+                        schema.Metadata["x-ref-example"] = JsonNodeExtensions.Parse(example);
                     }
                 }
             }
