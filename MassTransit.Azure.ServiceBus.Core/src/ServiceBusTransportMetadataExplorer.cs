@@ -266,13 +266,13 @@ public class ServiceBusTransportMetadataExplorer :
         if (string.IsNullOrWhiteSpace(specification.QueueName))
             throw new ArgumentException("Value cannot be null or whitespace.", nameof(specification.QueueName));
 
-        var queueName = specification.QueueName ?? string.Empty;
+        var queueName = specification.QueueName;
         // Blank source and target types default to moving from error back to the queue.
         var sourceQueueType = !string.IsNullOrWhiteSpace(specification.QueueType)
-            ? specification.QueueType ?? "error"
+            ? specification.QueueType
             : "error";
         var targetQueueType = !string.IsNullOrWhiteSpace(specification.TargetQueueType)
-            ? specification.TargetQueueType ?? "queue"
+            ? specification.TargetQueueType
             : "queue";
         // These clamps bound a single bulk requeue to 1 through 1000 moved messages and 100
         // through 5000 scanned messages.
@@ -533,7 +533,7 @@ public class ServiceBusTransportMetadataExplorer :
         if (string.IsNullOrWhiteSpace(queueType))
             return "queue";
 
-        return (queueType?.Trim().ToLowerInvariant()) switch
+        return queueType.Trim().ToLowerInvariant() switch
         {
             "queue" => "queue",
             "error" => "error",

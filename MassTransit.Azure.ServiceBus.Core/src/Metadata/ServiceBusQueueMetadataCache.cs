@@ -299,7 +299,7 @@ public class ServiceBusQueueMetadataCache
         QueueRuntimeProperties? deadLetterRuntime,
         DateTime lastUpdated)
     {
-        var metadata = new QueueMetadata
+        return new QueueMetadata
         {
             QueueName = queue.Name,
             QueueAutoDelete = queue.AutoDeleteOnIdle < TimeSpan.MaxValue ? 1 : 0,
@@ -315,8 +315,6 @@ public class ServiceBusQueueMetadataCache
             Properties = GetQueueProperties(queue, runtime, errorRuntime is not null, deadLetterRuntime is not null),
             LastUpdated = lastUpdated
         };
-
-        return metadata;
     }
 
     readonly IDeadLetterQueueNameFormatter _deadLetterQueueNameFormatter;

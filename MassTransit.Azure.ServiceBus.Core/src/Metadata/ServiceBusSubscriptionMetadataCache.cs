@@ -25,7 +25,7 @@ public class ServiceBusSubscriptionMetadataCache
     /// </summary>
     private readonly SortedDictionary<string, SubscriptionEntry> _topics;
     DateTime? _lastRefreshed;
-    Lazy<Task> _loadSourceMetadata;
+    Lazy<Task> _loadSubscriptionMetadata;
 
     public ServiceBusSubscriptionMetadataCache(IServiceBusHostConfiguration hostConfiguration, ServiceBusTopicMetadataCache topicMetadataCache)
     {
@@ -34,7 +34,7 @@ public class ServiceBusSubscriptionMetadataCache
 
         _topics = new SortedDictionary<string, SubscriptionEntry>(StringComparer.OrdinalIgnoreCase);
 
-        _loadSourceMetadata = ResetLoadSourceMetadata();
+        _loadSubscriptionMetadata = ResetLoadSubscriptionMetadata();
 
         _endpointPrefix = _hostConfiguration.Settings.ServiceUri.ToString().TrimEnd('/') + "/";
     }
@@ -95,11 +95,11 @@ public class ServiceBusSubscriptionMetadataCache
         return await GetExistingSubscription(topicName, subscriptionName, cancellationToken).ConfigureAwait(false);
     }
 
-    Lazy<Task> ResetLoadSourceMetadata()
+    Lazy<Task> ResetLoadSubscriptionMetadata()
     {
         // Assigns the field as well as returning it, so the next Value call in
         // LoadExistingSubscriptions starts the new load.
-        return _loadSourceMetadata = new Lazy<Task>(() => LoadSubscriptionMetadata());
+        return _loadSubscriptionMetadata = new Lazy<Task>(() => LoadSubscriptionMetadata());
     }
 
     /// <summary>
@@ -110,14 +110,14 @@ public class ServiceBusSubscriptionMetadataCache
     /// </summary>
     Task LoadExistingSubscriptions()
     {
-        var task = _loadSourceMetadata.Value;
+        var task = _loadSubscriptionMetadata.Value;
         if (task.IsFaulted || task.IsCanceled || (task.IsCompletedSuccessfully && IsRefreshNeeded))
             lock (this)
             {
-                task = _loadSourceMetadata.Value;
+                task = _loadSubscriptionMetadata.Value;
 
                 if (task.IsFaulted || task.IsCanceled || (task.IsCompletedSuccessfully && IsRefreshNeeded))
-                    task = ResetLoadSourceMetadata().Value;
+                    task = ResetLoadSubscriptionMetadata().Value;
             }
 
         return task;
@@ -221,7 +221,7 @@ public class ServiceBusSubscriptionMetadataCache
                 _topics[topicName] = topicEntry;
             }
 
-            _topics[topicName].Subscriptions[subscriptionName] =  metadata;
+            topicEntry.Subscriptions[subscriptionName] = metadata;
         }
 
         return metadata;
